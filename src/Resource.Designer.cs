@@ -1,0 +1,5 @@
+namespace CaissePrinter;
+
+public partial class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant
+{
+}

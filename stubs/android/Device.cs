@@ -65,6 +65,8 @@ public class Device
             case "tap": Run(() => Tap(arg)); break;
             case "type": Run(() => { if (Dialogs.LastOrDefault()?.View is EditText edit) edit.Text = arg; }); break;
             case "back": Run(Back); break;
+            case "js": Run(() => Print("js: " + Web?.Run(arg))); break;
+            case "link": Run(() => Web?.TapLink(arg)); break;
             case "crash": Run(() => throw new InvalidOperationException("A fault raised from the shell")); break;
             default: Print("Unknown line: " + line); break;
         }
@@ -82,6 +84,8 @@ public class Device
         foreach (var dialog in Dialogs) dialog.Render(sb);
         return sb.ToString();
     }
+
+    WebView Web => Activity?.ContentView?.Tree().OfType<WebView>().FirstOrDefault();
 
     void Tap(string text)
     {

@@ -8,22 +8,30 @@ using Xunit;
 // Each test drives the app through the shell's line handler, as a user at the start command does.
 public class AppTests
 {
-    const string PosPage = "<h1>Till</h1><script>document.addEventListener('caisseapp-ready', function () { window.ready = AndroidPrinter.isAvailable(); });</script>"
-        + "<a href='/two'>Page two</a> <a href='tel:+331234'>Call</a> <a href='caisseprint://settings'>Settings</a>";
-    static readonly string Site = Serve(FreePort());
+    const string PosPage = "<script>document.addEventListener('caisseapp-ready', () => window.ready = AndroidPrinter.isAvailable())</script>"
+        + "Till <a href='/two'>Two</a> <a href='tel:1'>Call</a> <a href='caisseprint://settings'>Settings</a>";
     static int _hits;
+    static readonly string Site = Serve(FreePort());
     readonly string _data = Directory.CreateTempSubdirectory().FullName;
+
+    static TcpListener Listen()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return listener;
+    }
+
+    static int Port(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
 
     static int FreePort()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var listener = Listen();
+        var port = Port(listener);
+        listener.Stop();
         return port;
     }
 
-    // The POS site: its till at /, a second page, a failing page and the offline till.
+    // The POS site: its till at /, a server error at /fail, and a plain page at any other path.
     static string Serve(int port)
     {
         var listener = new HttpListener();
@@ -37,8 +45,7 @@ public class AppTests
                 var path = context.Request.Url.AbsolutePath;
                 if (path == "/") Interlocked.Increment(ref _hits);
                 context.Response.StatusCode = path == "/fail" ? 500 : 200;
-                var body = path == "/" ? PosPage : "<p>Page " + path + "</p>";
-                await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(body));
+                await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(path == "/" ? PosPage : "Page " + path));
                 context.Response.Close();
             }
         });
@@ -61,6 +68,13 @@ public class AppTests
         return device;
     }
 
+    static void Print(Device device, string data, string toast)
+    {
+        device.Handle($"js AndroidPrinter.printBase64('{data}')");
+        for (var i = 0; i < 100 && !device.Log.Any(l => l.StartsWith("toast: " + toast)); i++) Thread.Sleep(50);
+        Assert.Contains(device.Log, l => l.StartsWith("toast: " + toast));
+    }
+
     [Fact]
     public void FirstLaunchAsksForTheAddressAndLaterLaunchesLoadIt()
     {
@@ -68,24 +82,19 @@ public class AppTests
         Assert.Contains("Caisse.pro v9 [⚙ Address] [🖨 Printer] [⟳]", screen);
         Assert.Contains("| https://pos.example", screen);
         Assert.Contains("dialog: POS address", screen);
-
         Open(Site);
         screen = Launch().Screen();
-        Assert.Contains("web: " + Site, screen);
+        Assert.Contains($"web: {Site}\n| Till", screen);
         Assert.DoesNotContain("dialog:", screen);
     }
 
     [Fact]
     public void AddressDialogAddsHttpsAndIgnoresAnEmptyEntry()
     {
-        var device = Launch();
-        device.Handle("type");
-        Assert.DoesNotContain("dialog:", device.Handle("tap Load"));
+        var device = Open("");
         Assert.Contains("edit: https://pos.example", device.Handle("tap Address"));
         Assert.DoesNotContain("dialog:", device.Handle("tap Cancel"));
-        device.Handle("tap Address");
-        device.Handle("type pos.test:8443");
-        Assert.Contains("| https://pos.test:8443", device.Handle("tap Load"));
+        Assert.Contains("| https://pos.test:8443", Open("pos.test:8443").Screen());
         Assert.Contains("edit: https://pos.test:8443", Launch().Handle("tap Address"));
     }
 
@@ -101,11 +110,7 @@ public class AppTests
     [Fact]
     public void LoadFailureShowsTheReasonAndItsWaysOut()
     {
-        var refused = "http://127.0.0.1:" + FreePort();
-        var screen = Open(refused).Screen();
-        Assert.Contains("| Couldn't load the POS", screen);
-        Assert.Contains("| Connection refused", screen);
-
+        Assert.Contains("| Couldn't load the POS\n| Connection refused", Open("http://127.0.0.1:" + FreePort()).Screen());
         var device = Open(Site + "/fail");
         Assert.Contains("| Server returned 500", device.Screen());
         Assert.Contains("dialog: POS address", device.Handle("link Set POS address"));
@@ -120,8 +125,8 @@ public class AppTests
         Assert.Contains("dialog: POS address", device.Handle("link Settings"));
         device.Handle("tap Cancel");
         device.Handle("link Call");
-        Assert.Contains("intent: android.intent.action.VIEW tel:+331234", device.Log);
-        Assert.Contains("| Page /two", device.Handle("link Page two"));
+        Assert.Contains("intent: android.intent.action.VIEW tel:1", device.Log);
+        Assert.Contains("| Page /two", device.Handle("link Two"));
     }
 
     [Fact]
@@ -129,7 +134,7 @@ public class AppTests
     {
         Open(Site);
         var device = Launch();
-        device.Handle("link Page two");
+        device.Handle("link Two");
         Assert.Contains("| Till", device.Handle("back"));
         device.Handle("back");
         Assert.True(device.Ended);
@@ -138,18 +143,75 @@ public class AppTests
     [Fact]
     public void ShimIsAnnouncedToThePage()
     {
+        Open(Site).Handle("js window.ready");
+        Assert.Contains("js: true", Device.Current.Log);
+    }
+
+    [Fact]
+    public void ChoosingThePrinterSavesTheTappedOne()
+    {
+        var device = Open("");
+        device.Handle("tap Printer");
+        Assert.Contains("toast: No paired devices. Pair the printer in Android Settings first.", device.Log);
+        device.Handle("pair Printer A 00:0A 1");
+        device.Handle("pair Printer B 00:0B 2");
+        device.Handle("tap Printer");
+        device.Handle("tap 00:0B");
+        Assert.Contains("toast: Printer set: Printer B", device.Log);
+        Assert.Contains("00:0B", File.ReadAllText(_data + "/caisse.json"));
+        device.Handle("bluetooth none");
+        device.Handle("tap Printer");
+        Assert.Contains("toast: Bluetooth is not available on this device", device.Log);
+    }
+
+    [Fact]
+    public void LabelFromThePosSiteReachesThePrinter()
+    {
+        var printer = Listen();
         var device = Open(Site);
-        device.Handle("js window.ready");
-        Assert.Contains("js: true", device.Log);
+        device.Handle($"pair Label 00:01 {Port(printer)}");
+        device.Handle("tap Printer");
+        device.Handle("tap Label");
+        device.Handle("js AndroidPrinter.printBase64('AAEC/w==')");
+        var received = new MemoryStream();
+        using (var connection = printer.AcceptTcpClient()) connection.GetStream().CopyTo(received);
+        Assert.Equal(new byte[] { 0, 1, 2, 255 }, received.ToArray());
+        Print(device, "AA==", "Label sent to printer");
+    }
+
+    [Fact]
+    public void PrintingIsRefusedWithItsReason()
+    {
+        var device = Open(Site);
+        Print(device, "%%", "Invalid label data");
+        device.Handle($"pair Label 00:01 {FreePort()}");
+        Print(device, "AA==", "Choose the printer, then print again");
+        Assert.Contains("dialog: Choose label printer", device.Screen());
+        device.Handle("tap Label");
+        Print(device, "AA==", "Could not reach the printer");
+        device.Handle("bluetooth off");
+        Print(device, "AA==", "Please turn on Bluetooth");
+
+        var printer = Listen();
+        device.Handle("bluetooth on");
+        device.Handle($"pair Live 00:02 {Port(printer)}");
+        device.Handle("tap Printer");
+        device.Handle("tap Live");
+        device.Handle($"js location.href = '{Site.Replace("127.0.0.1", "localhost")}'");
+        device.Handle("js AndroidPrinter.printBase64('AA==')");
+        Thread.Sleep(1000);
+        Assert.False(printer.Pending());
+
+        device = Launch(31);
+        device.Handle("tap Don't allow");
+        Print(device, "AA==", "Bluetooth permission denied");
     }
 
     [Fact]
     public void CrashIsShownOnceOnTheNextLaunch()
     {
         Launch().Handle("crash");
-        var screen = Launch().Screen();
-        Assert.Contains("The app crashed on the previous launch:", screen);
-        Assert.Contains("A fault raised from the shell", screen);
+        Assert.Contains("The app crashed on the previous launch:\n\nSystem.InvalidOperationException: A fault raised from the shell", Launch().Screen());
         Assert.Contains("[⚙ Address]", Launch().Screen());
     }
 
@@ -158,7 +220,7 @@ public class AppTests
     {
         Assert.DoesNotContain("Allow", Launch(30).Screen());
         var device = Launch(31);
-        Assert.Contains("android.permission.BLUETOOTH_CONNECT, android.permission.BLUETOOTH_SCAN?", device.Screen());
+        Assert.Contains("BLUETOOTH_CONNECT, android.permission.BLUETOOTH_SCAN?", device.Screen());
         device.Handle("tap Allow");
         Assert.DoesNotContain("Allow", Launch(31).Screen());
     }

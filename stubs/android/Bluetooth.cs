@@ -1,33 +1,44 @@
-// A stand-in for the Android platform, for running the app here: Bluetooth.
+// A stand-in for the Android platform, for running the app here: Bluetooth, whose paired printers listen on 127.0.0.1.
+using System.Net;
+using System.Net.Sockets;
 using Java.Util;
 
-namespace Android.Bluetooth
+namespace Android.Bluetooth;
+
+public class BluetoothManager(Device device) : Java.Lang.Object
 {
-    public class BluetoothManager(Device device) : Java.Lang.Object
+    public BluetoothAdapter Adapter => device.Bluetooth == "none" ? null : new BluetoothAdapter(device);
+}
+
+public class BluetoothAdapter(Device device)
+{
+    public bool IsEnabled => device.Bluetooth == "on";
+    public ICollection<BluetoothDevice> BondedDevices => device.Paired.Select(p => GetRemoteDevice(p.Address)).ToList();
+    public BluetoothDevice GetRemoteDevice(string address) => new(device, address);
+    public void CancelDiscovery() { }
+}
+
+public class BluetoothDevice(Device device, string address)
+{
+    internal (string Name, string Address, int Port) Pairing => device.Paired.FirstOrDefault(p => p.Address == address);
+    public string Name => Pairing.Name;
+    public string Address => address;
+    public BluetoothSocket CreateRfcommSocketToServiceRecord(UUID uuid) => new(device, this);
+}
+
+public class BluetoothSocket(Device device, BluetoothDevice remote) : IDisposable
+{
+    readonly TcpClient _tcp = new();
+    public Stream OutputStream => _tcp.GetStream();
+
+    public void Connect()
     {
-        public BluetoothAdapter Adapter => null;
+        if (device.Api >= 31 && !device.Granted("android.permission.BLUETOOTH_CONNECT"))
+            throw new Java.Lang.SecurityException("Need android.permission.BLUETOOTH_CONNECT permission");
+        try { _tcp.Connect(IPAddress.Loopback, remote.Pairing.Port); }
+        catch (SocketException e) { throw new Java.IO.IOException("read failed, socket might closed or timeout: " + e.Message); }
     }
 
-    public class BluetoothAdapter
-    {
-        public bool IsEnabled => false;
-        public ICollection<BluetoothDevice> BondedDevices => new List<BluetoothDevice>();
-        public BluetoothDevice GetRemoteDevice(string address) => null;
-        public void CancelDiscovery() { }
-    }
-
-    public class BluetoothDevice
-    {
-        public string Name => null;
-        public string Address => null;
-        public BluetoothSocket CreateRfcommSocketToServiceRecord(UUID uuid) => null;
-    }
-
-    public class BluetoothSocket : IDisposable
-    {
-        public Stream OutputStream => null;
-        public void Connect() { }
-        public void Close() { }
-        public void Dispose() { }
-    }
+    public void Close() => _tcp.Close();
+    public void Dispose() => _tcp.Dispose();
 }

@@ -20,6 +20,8 @@ public class Device
     public bool Ended;
     internal readonly List<AlertDialog> Dialogs = new();
     internal Activity Activity;
+    internal string Bluetooth = "on";
+    internal readonly List<(string Name, string Address, int Port)> Paired = new();
     readonly Dictionary<string, SharedPreferences> _prefs = new();
     readonly BlockingCollection<Action> _queue = new();
     readonly Thread _ui;
@@ -67,6 +69,8 @@ public class Device
             case "back": Run(Back); break;
             case "js": Run(() => Print("js: " + Web?.Run(arg))); break;
             case "link": Run(() => Web?.TapLink(arg)); break;
+            case "bluetooth": Bluetooth = arg; break;
+            case "pair": var words = arg.Split(' '); Paired.Add((string.Join(' ', words[..^2]), words[^2], int.Parse(words[^1]))); break;
             case "crash": Run(() => throw new InvalidOperationException("A fault raised from the shell")); break;
             default: Print("Unknown line: " + line); break;
         }

@@ -132,31 +132,25 @@ namespace Android.Content
     class SharedPreferences(string file) : ISharedPreferences
     {
         internal Dictionary<string, string> Map = File.Exists(file) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file)) : new();
-        internal readonly string FileName = file;
         public string GetString(string key, string defValue) => Map.GetValueOrDefault(key, defValue);
         public SharedPreferencesEditor Edit() => new(this);
+
+        internal void Save(Dictionary<string, string> map)
+        {
+            File.WriteAllText(file, JsonSerializer.Serialize(map));
+            Map = map;
+        }
     }
 
     public class SharedPreferencesEditor
     {
         readonly SharedPreferences _prefs;
-        readonly List<Action<Dictionary<string, string>>> _changes = new();
-        internal SharedPreferencesEditor(SharedPreferences prefs) { _prefs = prefs; }
-        public SharedPreferencesEditor PutString(string key, string value) { _changes.Add(m => m[key] = value); return this; }
-        public SharedPreferencesEditor Remove(string key) { _changes.Add(m => m.Remove(key)); return this; }
-        public void Apply() => Commit();
-
-        public bool Commit()
-        {
-            lock (_prefs)
-            {
-                var map = new Dictionary<string, string>(_prefs.Map);
-                foreach (var change in _changes) change(map);
-                File.WriteAllText(_prefs.FileName, JsonSerializer.Serialize(map));
-                _prefs.Map = map;
-            }
-            return true;
-        }
+        readonly Dictionary<string, string> _map;
+        internal SharedPreferencesEditor(SharedPreferences prefs) { _prefs = prefs; _map = new(prefs.Map); }
+        public SharedPreferencesEditor PutString(string key, string value) { _map[key] = value; return this; }
+        public SharedPreferencesEditor Remove(string key) { _map.Remove(key); return this; }
+        public void Apply() => _prefs.Save(_map);
+        public bool Commit() { Apply(); return true; }
     }
 
     public class DialogClickEventArgs : EventArgs

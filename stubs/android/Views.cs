@@ -6,11 +6,11 @@ using Android.Views;
 
 namespace Android.Graphics
 {
+    // Views are not drawn here, so a colour keeps no value.
     public struct Color
     {
-        public int Argb;
-        public static Color White => new() { Argb = -1 };
-        public static Color ParseColor(string text) => new() { Argb = (int)Convert.ToUInt32(text.Length == 7 ? "ff" + text[1..] : text[1..], 16) };
+        public static Color White => default;
+        public static Color ParseColor(string text) => default;
     }
 
     public class Insets
@@ -38,7 +38,7 @@ namespace Android.Views
         }
     }
 
-    // Views are not drawn here: colours, gravity and layout parameters are taken and not used.
+    // Views are not drawn here: colours, gravity and sizes are taken and not used.
     public class View(Context context) : Java.Lang.Object
     {
         public interface IOnApplyWindowInsetsListener

@@ -198,8 +198,8 @@ namespace CaissePrinter
         public override bool OnKeyDown(Keycode keyCode, KeyEvent e)
         {
             // Back moves through the browser history first and leaves the app only when there is
-            // none.
-            if (keyCode == Keycode.Back && _web.CanGoBack()) { _web.GoBack(); return true; }
+            // none, or no browser (the crash and startup error screens).
+            if (keyCode == Keycode.Back && _web != null && _web.CanGoBack()) { _web.GoBack(); return true; }
             return base.OnKeyDown(keyCode, e);
         }
 

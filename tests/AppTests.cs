@@ -208,10 +208,13 @@ public class AppTests
     }
 
     [Fact]
-    public void CrashIsShownOnceOnTheNextLaunch()
+    public void CrashIsShownOnceAndBackLeavesItsScreen()
     {
         Launch().Handle("crash");
-        Assert.Contains("The app crashed on the previous launch:\n\nSystem.InvalidOperationException: A fault raised from the shell", Launch().Screen());
+        var device = Launch();
+        Assert.Contains("The app crashed on the previous launch:\n\nSystem.InvalidOperationException: A fault raised from the shell", device.Screen());
+        device.Handle("back");
+        Assert.Contains("The app has closed.", device.Log);
         Assert.Contains("[⚙ Address]", Launch().Screen());
     }
 

@@ -175,7 +175,7 @@ namespace CaissePrinter
         }
 
         // A load failure (most often: no internet) — show a clear screen instead of the browser error,
-        // with an offline till, a retry, and a way to change the address.
+        // with an offline till, a retry of the failed address, and a way to change the address.
         internal void ShowLoadError(string reason, string failedUrl)
         {
             var origin = (_prefs.GetString("pos_url", DefaultUrl) ?? DefaultUrl).TrimEnd('/');
@@ -187,7 +187,7 @@ namespace CaissePrinter
                      + "<p><a href='" + origin + "/POS/Offline' style='display:inline-block;padding:12px 18px;background:#15803d;color:#fff;border-radius:8px;text-decoration:none;font-weight:600'>&#128179; Open the offline till (works without internet)</a></p>"
                      + "<p>Or check the address / connection, then:</p>"
                      + "<p><a href='caisseprint://settings' style='display:inline-block;padding:10px 16px;background:#2563eb;color:#fff;border-radius:8px;text-decoration:none'>Set POS address</a>"
-                     + " &nbsp; <a href='caisseprint://reload' style='display:inline-block;padding:10px 16px;background:#e5e7eb;color:#111;border-radius:8px;text-decoration:none'>Retry</a></p>"
+                     + " &nbsp; <a href='" + System.Security.SecurityElement.Escape(failedUrl) + "' style='display:inline-block;padding:10px 16px;background:#e5e7eb;color:#111;border-radius:8px;text-decoration:none'>Retry</a></p>"
                      + "<p style='color:#6b7280;font-size:13px'>Sales made offline are saved on this device and upload automatically when the connection returns.</p>"
                      + "</body></html>";
             // A null base URL keeps this page off the POS origin, so the shim's print request from

@@ -119,6 +119,15 @@ public class AppTests
     }
 
     [Fact]
+    public void RetryLoadsTheAddressThatFailed()
+    {
+        var port = FreePort();
+        var device = Open("http://127.0.0.1:" + port);
+        Serve(port);
+        Assert.Contains("| Till", device.Handle("link Retry"));
+    }
+
+    [Fact]
     public void LinksActInTheAppLoadInTheWebViewOrGoToAndroid()
     {
         var device = Open(Site);

@@ -71,8 +71,9 @@ public class AppTests
     static void Print(Device device, string data, string toast)
     {
         device.Handle($"js AndroidPrinter.printBase64('{data}')");
-        for (var i = 0; i < 100 && !device.Log.Any(l => l.StartsWith("toast: " + toast)); i++) Thread.Sleep(50);
-        Assert.Contains(device.Log, l => l.StartsWith("toast: " + toast));
+        bool Shown() { lock (device.Log) return device.Log.Any(l => l.StartsWith("toast: " + toast)); }
+        for (var i = 0; i < 100 && !Shown(); i++) Thread.Sleep(50);
+        Assert.True(Shown(), toast);
     }
 
     [Fact]

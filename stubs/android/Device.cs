@@ -77,15 +77,19 @@ public class Device
         return Screen();
     }
 
+    // Read on the UI thread, which is the one that changes it; an ended process shows nothing.
     public string Screen()
     {
         var sb = new StringBuilder();
-        if (Activity?.ContentView is { } root)
+        Run(() =>
         {
-            root.Render(sb);
-            sb.AppendLine($"padding: {root.Padding.Left} {root.Padding.Top} {root.Padding.Right} {root.Padding.Bottom}");
-        }
-        foreach (var dialog in Dialogs) dialog.Render(sb);
+            if (Activity?.ContentView is { } root)
+            {
+                root.Render(sb);
+                sb.AppendLine($"padding: {root.Padding.Left} {root.Padding.Top} {root.Padding.Right} {root.Padding.Bottom}");
+            }
+            foreach (var dialog in Dialogs) dialog.Render(sb);
+        });
         return sb.ToString();
     }
 

@@ -103,7 +103,7 @@ namespace Android.Views
 namespace Android.Widget
 {
     public enum Orientation { Horizontal, Vertical }
-    public enum ToastLength { Short, Long }
+    public enum ToastLength { Long = 1 }
 
     public class LinearLayout(Context context) : ViewGroup(context)
     {

@@ -235,7 +235,9 @@ namespace CaissePrinter
         {
             var adapter = GetAdapter();
             if (adapter == null) { Toast("Bluetooth is not available on this device"); return; }
-            var bonded = adapter.BondedDevices?.ToList() ?? new List<Android.Bluetooth.BluetoothDevice>();
+            List<Android.Bluetooth.BluetoothDevice> bonded;
+            try { bonded = adapter.BondedDevices?.ToList() ?? new List<Android.Bluetooth.BluetoothDevice>(); }
+            catch (Java.Lang.SecurityException) { Toast("Bluetooth permission denied — allow it in app settings"); return; }
             // Only paired devices are listed; this app never scans or pairs.
             if (bonded.Count == 0) { Toast("No paired devices. Pair the printer in Android Settings first."); return; }
             var names = bonded.Select(d => d.Name + "\n" + d.Address).ToArray();

@@ -172,6 +172,11 @@ public class AppTests
         device.Handle("bluetooth none");
         device.Handle("tap Printer");
         Assert.Contains("toast: Bluetooth is not available on this device", device.Log);
+        device = Launch(31);
+        device.Handle("tap Don't allow");
+        device.Handle("tap Cancel");
+        device.Handle("tap Printer");
+        Assert.Contains("toast: Bluetooth permission denied — allow it in app settings", device.Log);
     }
 
     [Fact]

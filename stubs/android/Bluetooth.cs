@@ -13,7 +13,7 @@ public class BluetoothManager(Device device) : Java.Lang.Object
 public class BluetoothAdapter(Device device)
 {
     public bool IsEnabled => device.Bluetooth == "on";
-    public ICollection<BluetoothDevice> BondedDevices => device.Paired.Select(p => GetRemoteDevice(p.Address)).ToList();
+    public ICollection<BluetoothDevice> BondedDevices => device.NeedConnect().Paired.Select(p => GetRemoteDevice(p.Address)).ToList();
     public BluetoothDevice GetRemoteDevice(string address) => new(device, address);
     public void CancelDiscovery() { }
 }
@@ -33,8 +33,7 @@ public class BluetoothSocket(Device device, BluetoothDevice remote) : IDisposabl
 
     public void Connect()
     {
-        if (device.Api >= 31 && !device.Granted("android.permission.BLUETOOTH_CONNECT"))
-            throw new Java.Lang.SecurityException("Need android.permission.BLUETOOTH_CONNECT permission");
+        device.NeedConnect();
         try { _tcp.Connect(IPAddress.Loopback, remote.Pairing.Port); }
         catch (SocketException e) { throw new Java.IO.IOException("read failed, socket might closed or timeout: " + e.Message); }
     }

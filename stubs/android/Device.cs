@@ -146,5 +146,8 @@ public class Device
 
     string GrantedFile => Path.Combine(Dir, "granted");
     internal bool Granted(string permission) => File.Exists(GrantedFile) && File.ReadAllLines(GrantedFile).Contains(permission);
+    // From API 31, reading paired devices and connecting to one throw without this runtime permission.
+    internal Device NeedConnect() => Api < 31 || Granted("android.permission.BLUETOOTH_CONNECT") ? this
+        : throw new Java.Lang.SecurityException("Need android.permission.BLUETOOTH_CONNECT permission");
     internal void Grant(string[] permissions) => File.AppendAllLines(GrantedFile, permissions);
 }

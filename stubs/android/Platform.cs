@@ -216,16 +216,6 @@ namespace Android.Net
     }
 }
 
-namespace Android.Util
-{
-    internal class Unused { }
-}
-
-namespace Java.Interop
-{
-    internal class Unused { }
-}
-
 namespace Java.Lang
 {
     public class Object { }

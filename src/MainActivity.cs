@@ -152,7 +152,7 @@ namespace CaissePrinter
                 // EvaluateJavascript hands back the value JSON-encoded, so a string arrives
                 // wrapped in double quotes and an unset value arrives as the bare text null; strip
                 // only a matched outer pair.
-                if (s.Length >= 2 && s[0] == '"' && s[s.Length - 1] == '"') s = s.Substring(1, s.Length - 1 - 1);
+                if (s.Length >= 2 && s[0] == '"' && s[s.Length - 1] == '"') s = s.Substring(1, s.Length - 2);
                 if (!string.IsNullOrWhiteSpace(s) && s != "null")
                     PrintBase64(s);
             }));

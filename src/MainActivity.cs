@@ -304,8 +304,8 @@ namespace CaissePrinter
     // Intercepts the shim's secondary navigations (caisseprint://...) and acts on them in the app.
     internal class InAppClient : WebViewClient
     {
-        readonly MainActivity _a;
-        public InAppClient(MainActivity a) { _a = a; }
+        readonly MainActivity _activity;
+        public InAppClient(MainActivity activity) { _activity = activity; }
 
         public override void OnPageFinished(WebView view, string url)
         {
@@ -324,21 +324,21 @@ namespace CaissePrinter
             // Only main-frame failures replace the page; a failed image or script inside a loaded
             // page leaves it as it is.
             if (request != null && request.IsForMainFrame)
-                _a.RunOnUiThread(() => _a.ShowLoadError(error?.Description ?? "Network error", request.Url?.ToString() ?? ""));
+                _activity.RunOnUiThread(() => _activity.ShowLoadError(error?.Description ?? "Network error", request.Url?.ToString() ?? ""));
         }
         public override void OnReceivedHttpError(WebView view, IWebResourceRequest request, WebResourceResponse errorResponse)
         {
             // Only 4xx and 5xx responses for the main document count as a load failure.
             if (request != null && request.IsForMainFrame && errorResponse != null && errorResponse.StatusCode >= 400)
-                _a.RunOnUiThread(() => _a.ShowLoadError($"Server returned {errorResponse.StatusCode}", request.Url?.ToString() ?? ""));
+                _activity.RunOnUiThread(() => _activity.ShowLoadError($"Server returned {errorResponse.StatusCode}", request.Url?.ToString() ?? ""));
         }
 
         bool Handle(string url, WebView view)
         {
-            if (url.StartsWith("caisseprint://print"))   { _a.RunOnUiThread(() => _a.ReadAndPrint());       return true; }
-            if (url.StartsWith("caisseprint://choose"))  { _a.RunOnUiThread(() => _a.ShowPrinterPicker()); return true; }
-            if (url.StartsWith("caisseprint://settings")){ _a.RunOnUiThread(() => _a.ShowUrlDialog());    return true; }
-            if (url.StartsWith("caisseprint://reload"))  { _a.RunOnUiThread(() => view?.Reload());         return true; }
+            if (url.StartsWith("caisseprint://print"))   { _activity.RunOnUiThread(() => _activity.ReadAndPrint());       return true; }
+            if (url.StartsWith("caisseprint://choose"))  { _activity.RunOnUiThread(() => _activity.ShowPrinterPicker()); return true; }
+            if (url.StartsWith("caisseprint://settings")){ _activity.RunOnUiThread(() => _activity.ShowUrlDialog());    return true; }
+            if (url.StartsWith("caisseprint://reload"))  { _activity.RunOnUiThread(() => view?.Reload());                return true; }
             // Returning false lets the WebView load http and https itself; every other scheme is
             // handed to Android or dropped, and is never loaded in the page.
             if (url.StartsWith("http://") || url.StartsWith("https://")) return false;   // normal navigation
